@@ -1,0 +1,9 @@
+namespace Koercitimeter.Model
+{
+	/// <summary>
+	/// Holds no members.
+	/// </summary>
+	public class CDataCollector
+	{
+	}
+}
