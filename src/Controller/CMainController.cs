@@ -47,7 +47,7 @@ namespace Koercitimeter.Controller {
             return _model;
         }
         public void newCommand() {
-            CMessageBus.getInstance().sendMessage(MessageCode.NewDataCommand, null);
+            CMessageBus.getInstance().sendMessage(MessageCode.NEW_COMMAND, null);
         }
         public void saveCommand() {
             // Only rows bound by CDataView as a List of CDataRecord are saved; any other source
@@ -120,37 +120,37 @@ namespace Koercitimeter.Controller {
             {
                 CDataView view = new CDataView();
                 view.activate(window.dgdData);
-                view.subscribeToMessage(MessageCode.NewCDataRecord);
+                view.subscribeToMessage(MessageCode.MEASURE_DATA_RECEIVED);
                 _viewList.addView(view);
             }
             {
                 CPortStatusView view = new CPortStatusView();
                 view.activate(window.stsComPortStatus);
-                view.subscribeToMessage(MessageCode.PortOpen);
+                view.subscribeToMessage(MessageCode.COMPORT_STATE_CHANGED);
                 _viewList.addView(view);
             }
             {
                 CFirmwareVersionView view = new CFirmwareVersionView();
                 view.activate(window.stsFirmwareVersion);
-                view.subscribeToMessage(MessageCode.DeviceStateChanged);
+                view.subscribeToMessage(MessageCode.DEVICE_INFO_CHANGED);
                 _viewList.addView(view);
             }
             {
                 CDeviceTimeView view = new CDeviceTimeView();
                 view.activate(window.stsDeviceTime);
-                view.subscribeToMessage(MessageCode.DeviceStateChanged);
+                view.subscribeToMessage(MessageCode.DEVICE_INFO_CHANGED);
                 _viewList.addView(view);
             }
             {
                 CDeviceStatusView view = new CDeviceStatusView();
                 view.activate(window.stsDeviceParameters);
-                view.subscribeToMessage(MessageCode.DeviceStateChanged);
+                view.subscribeToMessage(MessageCode.DEVICE_INFO_CHANGED);
                 _viewList.addView(view);
             }
             {
                 CSerialNumberView view = new CSerialNumberView();
                 view.activate(window.stsSerialNumber);
-                view.subscribeToMessage(MessageCode.DeviceStateChanged);
+                view.subscribeToMessage(MessageCode.DEVICE_INFO_CHANGED);
                 _viewList.addView(view);
             }
             {
@@ -187,16 +187,16 @@ namespace Koercitimeter.Controller {
             // image before any device reply arrives.
             CMessageDecoder.sendEraseMemeoryCommand();
 
-            CMessageBus.getInstance().sendMessage(MessageCode.ProgressBarUpdated, "Обновление прошивки...");
+            CMessageBus.getInstance().sendMessage(MessageCode.DIALOG_LOG_MESSAGE, "Обновление прошивки...");
         }
         #endregion
 
         private void _debugTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e) {
-            CMessageBus.getInstance().sendMessage(MessageCode.ProgressBarUpdated, "Обновление прошивки");
+            CMessageBus.getInstance().sendMessage(MessageCode.DIALOG_LOG_MESSAGE, "Обновление прошивки");
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread, so views receiving DeviceStateChanged must marshal to the
+        /// Runs on a thread-pool thread, so views receiving DEVICE_INFO_CHANGED must marshal to the
         /// UI thread themselves.
         /// </summary>
         private void _checkDeviceStateTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e) {
@@ -212,7 +212,7 @@ namespace Koercitimeter.Controller {
                 dev.FirmwareRevision = -1;
                 dev.TimeShift = -1;
 
-                CMessageBus.getInstance().sendMessage(MessageCode.DeviceStateChanged, null);
+                CMessageBus.getInstance().sendMessage(MessageCode.DEVICE_INFO_CHANGED, null);
             }
         }
 

@@ -7,8 +7,8 @@ using System.Windows.Media;
 
 namespace Koercitimeter.Views {
     /// <summary>
-    /// Shows measurement records in the grid, appending them as NewCDataRecord messages arrive and
-    /// clearing them on NewDataCommand.
+    /// Shows measurement records in the grid, appending them as MEASURE_DATA_RECEIVED messages
+    /// arrive and clearing them on NEW_COMMAND.
     /// </summary>
     public class CDataView : CView {
         #region private data members
@@ -53,7 +53,7 @@ namespace Koercitimeter.Views {
             col.CanUserSort = false;
             _dgd.Columns.Add(col);
 
-            CMessageBus.getInstance().subcsribeToMessage(MessageCode.NewDataCommand, this.onNewCommand);
+            CMessageBus.getInstance().subcsribeToMessage(MessageCode.NEW_COMMAND, this.onNewCommand);
         }
 
         public void subscribeToMessage(int messageCode) {
