@@ -59,7 +59,20 @@ namespace Koercitimeter {
         #region event handlers
 
         private void btnSavePortLog_Click(object sender, RoutedEventArgs e) {
+            if (string.IsNullOrWhiteSpace(saveLogPath)) {
+                saveLogPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            }
+            SaveFileDialog dlg = new SaveFileDialog();
+            dlg.InitialDirectory = saveLogPath;
+            dlg.FileName = "Log_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt";
+            dlg.Filter = "*.txt|*.txt";
 
+            if (dlg.ShowDialog() != true) {
+                return;
+            }
+
+            saveLogPath = Path.GetDirectoryName(dlg.FileName);
+            File.WriteAllText(dlg.FileName, txtPortLog.Text);
         }
         /// <summary>
         /// The controller is created here rather than in the constructor, so its views bind to
@@ -117,6 +130,7 @@ namespace Koercitimeter {
         private void btnStartMeasures_Click(object sender, RoutedEventArgs e) {
         }
         private void btnClearPortLog_Click(object sender, RoutedEventArgs e) {
+            txtPortLog.Clear();
         }
         private void btnUpdateFirmware_Click(object sender, RoutedEventArgs e) {
             // The first dialog starts in the program's folder; later ones start in the folder of

@@ -159,6 +159,27 @@ namespace Koercitimeter.Controller {
                 view.setMainWidow(_mainWindow);
                 _viewList.addView(view);
             }
+            {
+                CDeviceTagsView view = new CDeviceTagsView();
+                foreach (System.Windows.Controls.TextBox txtTag in new[] { window.txtTag0, window.txtTag1, window.txtTag2, window.txtTag3, window.txtTag4,
+                    window.txtTag5, window.txtTag6, window.txtTag7, window.txtTag8, window.txtTag9 }) {
+                    view.activate(txtTag);
+                }
+                view.subscribeToMessage(MessageCode.DEVICE_TAGS_CHANGED);
+                _viewList.addView(view);
+            }
+            {
+                CTextLogView view = new CTextLogView();
+                view.activate(window.txtPortLog);
+                view.subscribeToMessage(MessageCode.COMPORT_DATA_MESSAGE);
+                _viewList.addView(view);
+            }
+            {
+                CTextDataView view = new CTextDataView();
+                view.activate(window.txtTextData);
+                view.subscribeToMessage(MessageCode.MEASURE_DATA_RECEIVED);
+                _viewList.addView(view);
+            }
 
             _viewList.setModel(_model);
         }
