@@ -101,10 +101,12 @@ namespace Koercitimeter.Tests
             Assert.Equal(new byte[] { 3, 0x00, 0x00, 0x20, 0x40 }, _instrument.expect(4));
         }
 
-        [Fact]
-        public void firmwareUpdateSendsEveryPartThenSizeAndCrc()
+        [Theory]
+        [InlineData(300, 0xDE0E57CEu)]
+        [InlineData(512, 0x0F498B0Eu)]
+        public void firmwareUpdateSendsEveryPartThenSizeAndCrc(int size, uint crc)
         {
-            byte[] image = Enumerable.Range(0, 300).Select(i => (byte)((i * 7 + 3) % 256)).ToArray();
+            byte[] image = Enumerable.Range(0, size).Select(i => (byte)((i * 7 + 3) % 256)).ToArray();
             string path = Path.GetTempFileName();
             File.WriteAllBytes(path, image);
             _instrument.Device.FirmwareBuffer.readFirmwareFile(path);
@@ -130,10 +132,10 @@ namespace Koercitimeter.Tests
                 _instrument.reply(81, (byte)block, 0);
             }
 
-            Assert.Equal(new byte[] { 0x2C, 0x01, 0, 0, 0xCE, 0x57, 0x0E, 0xDE }, _instrument.expect(82));
+            Assert.Equal(BitConverter.GetBytes(size).Concat(BitConverter.GetBytes(crc)), _instrument.expect(82));
             _instrument.reply(82, 0);
             Assert.Empty(_instrument.expect(1));
-            Assert.Equal(new object[] { "Память очищена.", "Записан блок 0/1", "Записан блок 1/1", "Обновление завершено." },
+            Assert.Equal(new object[] { "Память очищена.", "Записан блок 0/" + size / 256, "Записан блок 1/" + size / 256, "Обновление завершено." },
                 _instrument.messages(MessageCode.DIALOG_LOG_MESSAGE));
         }
 

@@ -15,13 +15,14 @@ namespace Koercitimeter.Tests
         {
             using (CInstrument instrument = new CInstrument())
             {
-                // An empty frame, a frame that is not COBS, a command with the high bit set and a
-                // version reply too short for its handler.
+                // An empty frame, a frame that is not COBS, a command with the high bit set, a
+                // version reply with a wrong CRC and one too short for its handler.
                 byte[] notCobs = CInstrument.frame(16, 1, 2);
                 notCobs[0]++;
                 instrument.writeRaw(0x00);
                 instrument.writeRaw(notCobs);
                 instrument.writeRaw(CInstrument.frame(0x81, 3, 0, 7, 0));
+                instrument.writeRaw(CMessageHelper.getEncodedData(new byte[] { 1, 3, 0, 7, 0, 0x1B, 0xB5 }));
                 instrument.reply(1, 3, 0);
                 instrument.expectNothing();
                 Assert.Equal(-1, instrument.Device.FirmwareVersion);

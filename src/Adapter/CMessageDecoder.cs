@@ -89,6 +89,8 @@ namespace Koercitimeter.Adapter
             ushort crc1 = decodedData[l - 1];
             ushort crc2 = decodedData[l - 2];
             ushort crc = CMessageHelper.getCrc(decodedData, l-2);
+            // The CRC travels low byte first; a frame whose CRC does not match is dropped.
+            if (crc != (ushort)(crc2 | (crc1 << 8))) return;
 
             // The payload is everything between the command byte and the two CRC bytes; for a
             // decoded length of 7 that is 4 bytes starting at index 1.
@@ -436,9 +438,9 @@ namespace Koercitimeter.Adapter
             ushort blockNumber = BitConverter.ToUInt16(data, 0);
             CMessageBus.getInstance().sendMessage(MessageCode.DIALOG_LOG_MESSAGE, "Записан блок " + blockNumber.ToString() + "/" + totalBlockCount.ToString());
 
-            // Blocks are sent one after another as each write is confirmed; after the last one the
-            // device receives the image size and CRC to start the update.
-            if (blockNumber < totalBlockCount)
+            // Blocks are sent one after another as each write is confirmed; after the last one that
+            // holds image bytes the device receives the image size and CRC to start the update.
+            if ((blockNumber + 1) * 256 < fb.getSize())
             {
                 blockNumber++;
                 byte[] arr = fb.getFirmwareData(blockNumber, 0);

@@ -326,7 +326,7 @@ namespace Koercitimeter.Controls
             return bytes.ToArray();
         }
 
-        //Сформировать поле данных KSP для передачи напряженностей
+        //Сформировать поле данных KSP для передачи напряжений X, которые прибор возвращает в параметре 12
         private byte[] getForce()
         {
             List<byte> bytes = new List<byte>();
@@ -338,7 +338,7 @@ namespace Koercitimeter.Controls
                 float a = 0;
                 if (list != null && i < list.Count)
                 {
-                    a = (float)(list[i].H);
+                    a = (float)(list[i].X);
                 }
 
                 bytes.AddRange(BitConverter.GetBytes(a));
@@ -405,7 +405,7 @@ namespace Koercitimeter.Controls
                 }
             }
 
-            //Передача коэффициентов и H на прибор
+            //Передача коэффициентов и X на прибор
             writeCoefficients();
 
             MessageBox.Show("Данные калибровки переданы на прибор");

@@ -41,7 +41,7 @@ namespace Koercitimeter.Views
 					// thread is re-posted to the main window's dispatcher first.
 					if(!_mainWindow.Dispatcher.CheckAccess())
 					{
-						_mainWindow.Dispatcher.BeginInvoke(new System.Action<System.String>(onMessage), arg);
+						_mainWindow.Dispatcher.BeginInvoke(new System.Action<System.Object>(onMessage), arg);
 						return;
 					}
 				}
