@@ -57,8 +57,8 @@ namespace Koercitimeter.Adapter
 
             byte[] bytes = new byte[bytesToRead];
 
-            // Reads only the bytes available now and keeps as many as were read; a packet can be
-            // split across events, so the decoder must keep partial state between calls.
+            // Reads only the bytes available now; a packet can be split across events, so the
+            // decoder must keep partial state between calls.
             Array.Resize(ref bytes, _port.Read(bytes, 0, bytesToRead));
 
             // Data received is passed on as raw bytes; packet decoding happens in the decoder.

@@ -438,8 +438,8 @@ namespace Koercitimeter.Adapter
             ushort blockNumber = BitConverter.ToUInt16(data, 0);
             CMessageBus.getInstance().sendMessage(MessageCode.DIALOG_LOG_MESSAGE, "Записан блок " + blockNumber.ToString() + "/" + totalBlockCount.ToString());
 
-            // Blocks are sent one after another as each write is confirmed; after the last one that
-            // holds image bytes the device receives the image size and CRC to start the update.
+            // Blocks are sent one after another as each write is confirmed; after the last one the
+            // device receives the image size and CRC to start the update.
             if ((blockNumber + 1) * 256 < fb.getSize())
             {
                 blockNumber++;
