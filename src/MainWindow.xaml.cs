@@ -154,8 +154,8 @@ namespace Koercitimeter {
         private void btnGetMeasure_Click(object sender, RoutedEventArgs e) {
             CMessageDecoder.sendWorkModeCommand(2/*DEVICE_MODE_MEASURE*/);
         }
-        private void btnTunnigMeasure_Click(object sender, RoutedEventArgs e) {
-            CMessageDecoder.sendWorkModeCommand(3/*DEVICE_MODE_TUNNING*/);
+        private void btnTuningMeasure_Click(object sender, RoutedEventArgs e) {
+            CMessageDecoder.sendWorkModeCommand(3/*DEVICE_MODE_TUNING*/);
         }
         private void btnNew_Click(object sender, RoutedEventArgs e) {
             _cnt.newCommand();

@@ -48,7 +48,7 @@ namespace Koercitimeter.Tests
             for (int code = 0; code <= 7; code++)
             {
                 int c = code;
-                _tokens.Add(CMessageBus.getInstance().subcsribeToMessage(c, (arg) => { lock (_messages) _messages.Add(new KeyValuePair<int, object>(c, arg)); }));
+                _tokens.Add(CMessageBus.getInstance().subscribeToMessage(c, (arg) => { lock (_messages) _messages.Add(new KeyValuePair<int, object>(c, arg)); }));
             }
 
             Adapter.setModel(Model);
@@ -142,7 +142,7 @@ namespace Koercitimeter.Tests
         public void Dispose()
         {
             for (int code = 0; code <= 7; code++)
-                CMessageBus.getInstance().unsubcsribeFromMessage(code, _tokens[code]);
+                CMessageBus.getInstance().unsubscribeFromMessage(code, _tokens[code]);
             Adapter.closePort();
             if (_master > 0)
                 close(_master);

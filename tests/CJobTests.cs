@@ -112,7 +112,7 @@ namespace Koercitimeter.Tests
             _instrument.Device.FirmwareBuffer.readFirmwareFile(path);
             File.Delete(path);
 
-            CMessageDecoder.sendEraseMemeoryCommand();
+            CMessageDecoder.sendEraseMemoryCommand();
             Assert.Empty(_instrument.expect(83));
             _instrument.reply(83);
 

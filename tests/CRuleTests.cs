@@ -80,12 +80,12 @@ namespace Koercitimeter.Tests
         {
             CMessageBus bus = CMessageBus.getInstance();
             List<string> calls = new List<string>();
-            object first = bus.subcsribeToMessage(100, (arg) => calls.Add("first " + arg));
-            object second = bus.subcsribeToMessage(100, (arg) => calls.Add("second " + arg));
+            object first = bus.subscribeToMessage(100, (arg) => calls.Add("first " + arg));
+            object second = bus.subscribeToMessage(100, (arg) => calls.Add("second " + arg));
 
-            bus.unsubcsribeFromMessage(100, first);
+            bus.unsubscribeFromMessage(100, first);
             bus.sendMessage(100, "a");
-            bus.unsubcsribeFromMessage(100, second);
+            bus.unsubscribeFromMessage(100, second);
             bus.sendMessage(100, "b");
 
             Assert.Equal(new[] { "second a" }, calls);

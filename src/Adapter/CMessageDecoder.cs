@@ -136,7 +136,7 @@ namespace Koercitimeter.Adapter
             }
             else if (command == 16)
             {
-                onTunningDataCommand(subData);
+                onTuningDataCommand(subData);
             }
             else if (command == 80)
             {
@@ -375,18 +375,18 @@ namespace Koercitimeter.Adapter
         
         public void onKeyboardStatus(byte[] data) { }
 
-        public void onTunningDataCommand(byte[] data)
+        public void onTuningDataCommand(byte[] data)
         {
             if (data == null) return;
-            List<ushort> tunningData = new List<ushort>();
+            List<ushort> tuningData = new List<ushort>();
             // An odd trailing byte is dropped; a 5-byte payload gives 2 values.
             int l = data.Length / 2;
             for (int i = 0; i < l; i++)
             {
                 ushort value = BitConverter.ToUInt16(data, i * 2);
-                tunningData.Add(value);
+                tuningData.Add(value);
             }
-            CMessageBus.getInstance().sendMessage(MessageCode.MEASURE_DATA_RECEIVED, tunningData);
+            CMessageBus.getInstance().sendMessage(MessageCode.MEASURE_DATA_RECEIVED, tuningData);
         }
 
         /// <summary>
@@ -473,7 +473,7 @@ namespace Koercitimeter.Adapter
                 sendGetVersionCommand();
         }
 
-        public static void sendEraseMemeoryCommand()
+        public static void sendEraseMemoryCommand()
         {
             sendCommand(83, null);
         }

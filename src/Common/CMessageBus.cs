@@ -33,7 +33,7 @@ namespace Koercitimeter.Common
         /// Returns the delegate as an opaque token; only this exact object can later unsubscribe
         /// the handler.
         /// </summary>
-        public Object subcsribeToMessage(int messageCode, Action<Object> onMessage)
+        public Object subscribeToMessage(int messageCode, Action<Object> onMessage)
         {
             //Создаем делегат
             MessageDelegate d = new MessageDelegate(onMessage);
@@ -52,7 +52,7 @@ namespace Koercitimeter.Common
             return d;
         }
 
-        public void unsubcsribeFromMessage(int messageCode, Object messageDelegate)
+        public void unsubscribeFromMessage(int messageCode, Object messageDelegate)
         {
             //Если такой код сообщения есть в списке, то удаляем метод из его вызова
             MessageDelegate d = messageDelegate as MessageDelegate;

@@ -156,7 +156,7 @@ namespace Koercitimeter.Controller {
             {
                 CLogView view = new CLogView();
                 view.initialize();
-                view.setMainWidow(_mainWindow);
+                view.setMainWindow(_mainWindow);
                 _viewList.addView(view);
             }
             {
@@ -206,7 +206,7 @@ namespace Koercitimeter.Controller {
             buffer.readFirmwareFile(fileName);
             // The file is read into the buffer before the erase command, so the buffer holds the
             // image before any device reply arrives.
-            CMessageDecoder.sendEraseMemeoryCommand();
+            CMessageDecoder.sendEraseMemoryCommand();
 
             CMessageBus.getInstance().sendMessage(MessageCode.DIALOG_LOG_MESSAGE, "Обновление прошивки...");
         }

@@ -126,12 +126,12 @@ namespace Koercitimeter.Controls
             if (_cnt == null)
                 return list;
 
-            CModel mpdel = _cnt.getModel();
+            CModel model = _cnt.getModel();
 
-            if (mpdel == null)
+            if (model == null)
                 return list;
 
-            CDevice device = mpdel.getActiveDevice();
+            CDevice device = model.getActiveDevice();
 
             if (device == null)
                 return list;
@@ -233,12 +233,12 @@ namespace Koercitimeter.Controls
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             // Message 2 carries each CDataRecord received from the instrument.
-            _messageDelegate = CMessageBus.getInstance().subcsribeToMessage(2, onDataReceived);
+            _messageDelegate = CMessageBus.getInstance().subscribeToMessage(2, onDataReceived);
         }
 
         private void Window_Unloaded(object sender, RoutedEventArgs e)
         {
-            CMessageBus.getInstance().unsubcsribeFromMessage(2, _messageDelegate);
+            CMessageBus.getInstance().unsubscribeFromMessage(2, _messageDelegate);
         }
 
         /// <summary>
@@ -303,7 +303,7 @@ namespace Koercitimeter.Controls
         }
 
         //Сформировать поле данных KSP для передачи коэффциентов
-        private byte[] getKoefficients()
+        private byte[] getCoefficients()
         {
             List<byte> bytes = new List<byte>();
 
@@ -351,7 +351,7 @@ namespace Koercitimeter.Controls
         private void writeCoefficients()
         { 
             //Коэффициенты A и B c плавающей запятой
-            byte[] bytes = getKoefficients();
+            byte[] bytes = getCoefficients();
             Koercitimeter.Adapter.CMessageDecoder.writeParameter(11, bytes);
 
             bytes = getForce();

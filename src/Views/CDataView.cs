@@ -53,11 +53,11 @@ namespace Koercitimeter.Views {
             col.CanUserSort = false;
             _dgd.Columns.Add(col);
 
-            CMessageBus.getInstance().subcsribeToMessage(MessageCode.NEW_COMMAND, this.onNewCommand);
+            CMessageBus.getInstance().subscribeToMessage(MessageCode.NEW_COMMAND, this.onNewCommand);
         }
 
         public void subscribeToMessage(int messageCode) {
-            CMessageBus.getInstance().subcsribeToMessage(messageCode, this.onMessage);
+            CMessageBus.getInstance().subscribeToMessage(messageCode, this.onMessage);
         }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace Koercitimeter.Views {
         }
 
         public void subscribeToMessage(int messageCode) {
-            CMessageBus.getInstance().subcsribeToMessage(messageCode, this.onMessage);
+            CMessageBus.getInstance().subscribeToMessage(messageCode, this.onMessage);
         }
 
         /// <summary>

@@ -15,10 +15,10 @@ namespace Koercitimeter.Views
 
 		public void initialize()
 		{
-			CMessageBus.getInstance().subcsribeToMessage(7, onMessage);
+			CMessageBus.getInstance().subscribeToMessage(7, onMessage);
 		}
 
-		public void setMainWidow(MainWindow window)
+		public void setMainWindow(MainWindow window)
 		{
 			_mainWindow = window;
 		}

@@ -15,7 +15,7 @@ namespace Koercitimeter.Views
 
 		public void subscribeToMessage(int messageCode)
 		{
-			CMessageBus.getInstance().subcsribeToMessage(messageCode, (o) => { onMessage(o); });
+			CMessageBus.getInstance().subscribeToMessage(messageCode, (o) => { onMessage(o); });
 		}
 
 		public override void update()
