@@ -98,13 +98,13 @@ namespace Koercitimeter.Adapter
             dataNoService[lenNoService - 1] = (byte)(crc >> 8);
 
             //Кодируем полученные данные для записи в порт
-            byte[] data2 = CMessageHelper.getEncodedData(dataNoService);
+            byte[] encodedData = CMessageHelper.getEncodedData(dataNoService);
 
             //Записать в порт
-            _port.Write(data2, 0, data2.Length);
+            _port.Write(encodedData, 0, encodedData.Length);
 
             //Записать отправленное сообщение в журнал
-            addDataLog(data2, true);
+            addDataLog(encodedData, true);
         }
 
         //Открыть порт

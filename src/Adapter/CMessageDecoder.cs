@@ -393,13 +393,13 @@ namespace Koercitimeter.Adapter
         /// Payload is the block number as a little-endian ushort, the part number, then the part
         /// data.
         /// </summary>
-        public static void sendSendDataBlockCommand(ushort blockNumber, byte stringNumber, byte[] data)
+        public static void sendSendDataBlockCommand(ushort blockNumber, byte partNumber, byte[] data)
         {
             byte[] sendData = new byte[3 + data.Length];
             int k = 0;
             System.Buffer.BlockCopy(BitConverter.GetBytes(blockNumber), 0, sendData, k, 2);
             k += 2;
-            sendData[k++] = stringNumber;
+            sendData[k++] = partNumber;
             System.Buffer.BlockCopy(data, 0, sendData, k, data.Length);
             sendCommand(80, sendData);
         }

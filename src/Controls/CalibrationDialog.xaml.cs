@@ -137,14 +137,14 @@ namespace Koercitimeter.Controls
                 return list;
 
             //Получить данные из прибора
-            List<KeyValuePair<float, float>> t1 = device.getTagValue(11) as List<KeyValuePair<float, float>>;
+            List<KeyValuePair<float, float>> coefficients = device.getTagValue(11) as List<KeyValuePair<float, float>>;
 
-            if (t1 == null)
+            if (coefficients == null)
                 return list;
 
-            List<float> t2 = device.getTagValue(12) as List<float>;
+            List<float> xValues = device.getTagValue(12) as List<float>;
 
-            if (t2 == null)
+            if (xValues == null)
                 return list;
 
             //Сформировать записи эталонов по данным прибора
@@ -154,13 +154,13 @@ namespace Koercitimeter.Controls
 
                 r.Index = i;
 
-                if (t2.Count > i - 1)
-                    r.X = t2[i - 1];
+                if (xValues.Count > i - 1)
+                    r.X = xValues[i - 1];
 
-                if (t1.Count > i - 1)
+                if (coefficients.Count > i - 1)
                 {
-                    r.A = t1[i - 1].Key;
-                    r.B = t1[i - 1].Value;
+                    r.A = coefficients[i - 1].Key;
+                    r.B = coefficients[i - 1].Value;
                 }
 
                 list.Add(r);

@@ -6,7 +6,7 @@ using System.IO;
 namespace Koercitimeter.Model
 {
 	/// <summary>
-	/// Holds the firmware image in memory and serves it as 16-byte rows, 16 rows to each 256-byte
+	/// Holds the firmware image in memory and serves it as 16-byte parts, 16 parts to each 256-byte
 	/// block.
 	/// </summary>
 	public class CFirmwareBuffer
@@ -42,15 +42,15 @@ namespace Koercitimeter.Model
 		/// Always returns 16 bytes; past the end of the image the bytes stay zero, and with no
 		/// image the result is all zeros.
 		/// </summary>
-		public byte[] getFirmwareData(int blockNumber, int stringNumber)
+		public byte[] getFirmwareData(int blockNumber, int partNumber)
 		{
 			byte[] result = new byte[16];
 
 			if (_firmwareData == null)
 				return result;
 
-			// Block 2, row 3 starts at byte 2*256 + 3*16 = 560.
-			int index = blockNumber * 256 + stringNumber * 16;
+			// Block 2, part 3 starts at byte 2*256 + 3*16 = 560.
+			int index = blockNumber * 256 + partNumber * 16;
 
 			for (int i = 0; i < 16; ++i )
 			{

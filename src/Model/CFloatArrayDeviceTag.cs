@@ -30,10 +30,10 @@ namespace Koercitimeter.Model
 
 		public Byte[] getValueBytes()
 		{
-			List<Byte> strings = new List<byte>();
+			List<Byte> bytes = new List<byte>();
 			foreach (float v in _value)
-				strings.AddRange(BitConverter.GetBytes(v));
-			return strings.ToArray();
+				bytes.AddRange(BitConverter.GetBytes(v));
+			return bytes.ToArray();
 		}
 
 		public void setValuefromArray(Byte[] data)

@@ -27,13 +27,13 @@ namespace Koercitimeter.Model
 		{
 			// Written as key then value for each pair, 8 bytes per pair, with no leading byte,
 			// unlike the layout setValuefromArray reads.
-			List<Byte> strings = new List<byte>();
+			List<Byte> bytes = new List<byte>();
 			foreach (KeyValuePair<float, float> pair in _value)
 			{
-				strings.AddRange(BitConverter.GetBytes(pair.Key));
-				strings.AddRange(BitConverter.GetBytes(pair.Value));
+				bytes.AddRange(BitConverter.GetBytes(pair.Key));
+				bytes.AddRange(BitConverter.GetBytes(pair.Value));
 			}
-			return strings.ToArray();
+			return bytes.ToArray();
 		}
 
 		public void setValuefromArray(Byte[] data)
