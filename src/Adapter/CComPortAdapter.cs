@@ -133,11 +133,11 @@ namespace Koercitimeter.Adapter
             catch (Exception ex)
             {
                 string err = "Open port error: " + ex.Message;
-                CMessageBus.getInstance().sendMessage(3, err);
+                CMessageBus.getInstance().sendMessage(MessageCode.ERROR_MESSAGE, err);
             }
 
             //Сообщить представлению
-            CMessageBus.getInstance().sendMessage(0, portName);
+            CMessageBus.getInstance().sendMessage(MessageCode.COMPORT_STATE_CHANGED, portName);
         }
 
         //Закрыть порт
@@ -162,11 +162,11 @@ namespace Koercitimeter.Adapter
             catch (Exception ex)
             {
                string err = "Close port error: " + ex.Message;
-               CMessageBus.getInstance().sendMessage(3, err);
+               CMessageBus.getInstance().sendMessage(MessageCode.ERROR_MESSAGE, err);
             }
 
             //Сообщить представлению
-            CMessageBus.getInstance().sendMessage(0, _port.PortName);
+            CMessageBus.getInstance().sendMessage(MessageCode.COMPORT_STATE_CHANGED, _port.PortName);
         }
 
         //Пополнить лог обмена данными для отладки
@@ -184,8 +184,8 @@ namespace Koercitimeter.Adapter
                 sb.Append(data[i].ToString("X2") + " ");
             }
 
-            // Message 1 carries the hex dump, e.g. "> 0A 1F ".
-            CMessageBus.getInstance().sendMessage(1, sb.ToString());
+            // COMPORT_DATA_MESSAGE carries the hex dump, e.g. "> 0A 1F ".
+            CMessageBus.getInstance().sendMessage(MessageCode.COMPORT_DATA_MESSAGE, sb.ToString());
         }
     }
 }

@@ -232,13 +232,13 @@ namespace Koercitimeter.Controls
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            // Message 2 carries each CDataRecord received from the instrument.
-            _messageDelegate = CMessageBus.getInstance().subscribeToMessage(2, onDataReceived);
+            // MEASURE_DATA_RECEIVED carries each CDataRecord received from the instrument.
+            _messageDelegate = CMessageBus.getInstance().subscribeToMessage(MessageCode.MEASURE_DATA_RECEIVED, onDataReceived);
         }
 
         private void Window_Unloaded(object sender, RoutedEventArgs e)
         {
-            CMessageBus.getInstance().unsubscribeFromMessage(2, _messageDelegate);
+            CMessageBus.getInstance().unsubscribeFromMessage(MessageCode.MEASURE_DATA_RECEIVED, _messageDelegate);
         }
 
         /// <summary>

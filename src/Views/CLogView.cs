@@ -4,7 +4,7 @@ using Koercitimeter.Common;
 namespace Koercitimeter.Views
 {
 	/// <summary>
-	/// Opens a log dialog on demand when message code 7 arrives, and reopens it if the user has
+	/// Opens a log dialog on demand when DIALOG_LOG_MESSAGE arrives, and reopens it if the user has
 	/// closed it.
 	/// </summary>
 	public class CLogView : CView
@@ -15,7 +15,7 @@ namespace Koercitimeter.Views
 
 		public void initialize()
 		{
-			CMessageBus.getInstance().subscribeToMessage(7, onMessage);
+			CMessageBus.getInstance().subscribeToMessage(MessageCode.DIALOG_LOG_MESSAGE, onMessage);
 		}
 
 		public void setMainWindow(MainWindow window)
