@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Text;
 using System.IO.Ports;
 using Koercitimeter.Common;
@@ -91,7 +90,7 @@ namespace Koercitimeter.Adapter
                 Buffer.BlockCopy(data, 0, dataNoService, 1, data.Length);
 
             //Рассчитать контрольную сумму и записать в два последних байта
-            UInt16 crc = CMessageHelper.getCrc(dataNoService.ToArray(), lenNoService - 2);
+            UInt16 crc = CMessageHelper.getCrc(dataNoService, lenNoService - 2);
 
             // CRC is stored low byte first.
             dataNoService[lenNoService - 2] = (byte)(crc & 0xff);

@@ -38,19 +38,18 @@ namespace Koercitimeter.Adapter
                 int index = _buffer.IndexOf(0);
                 while (index>=0)
                 {
-                    int l=index;
                     // The decoded copy leaves out the zero terminator, while the logged copy keeps
                     // it so the log shows the frame as received.
-                    byte[] msgDecData = new byte[l];
-                    _buffer.CopyTo(0, msgDecData, 0, l);
-                    byte[] msgData = new byte[l + 1];
-                    _buffer.CopyTo(0, msgData, 0, l + 1);
+                    byte[] msgDecData = new byte[index];
+                    _buffer.CopyTo(0, msgDecData, 0, index);
+                    byte[] msgData = new byte[index + 1];
+                    _buffer.CopyTo(0, msgData, 0, index + 1);
                     addDataLog(msgData, false);
                     decodeSubMessage(msgDecData);
                     // Removes the frame and its terminator together; an empty frame (two zeros in
                     // a row) is still logged, then dropped by the length check in
                     // decodeSubMessage.
-                    _buffer.RemoveRange(0, l+1);
+                    _buffer.RemoveRange(0, index+1);
                     index = _buffer.IndexOf(0);
                 }
 
@@ -90,7 +89,7 @@ namespace Koercitimeter.Adapter
             ushort crc2 = decodedData[l - 2];
             ushort crc = CMessageHelper.getCrc(decodedData, l-2);
             // The CRC travels low byte first; a frame whose CRC does not match is dropped.
-            if (crc != (ushort)(crc2 | (crc1 << 8))) return;
+            if (crc != (crc2 | (crc1 << 8))) return;
 
             // The payload is everything between the command byte and the two CRC bytes; for a
             // decoded length of 7 that is 4 bytes starting at index 1.
@@ -253,12 +252,6 @@ namespace Koercitimeter.Adapter
             if (data == null) return;
             if (data.Length < 4) return;
 
-            int time = BitConverter.ToInt32(data, 0);
-
-            DateTime deviceDateTime = CMessageHelper.decodeTime(time);
-            
-
-
             CMessageBus.getInstance().sendMessage(MessageCode.DEVICE_INFO_CHANGED, null);
 
             sendGetTimeCommand();
@@ -279,7 +272,6 @@ namespace Koercitimeter.Adapter
         public void onWriteParameter(byte[] data)
         {
             if (data == null) return;
-            int length = data.Length;
         }
 
         public static void readParameter(byte tag)

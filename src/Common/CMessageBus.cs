@@ -44,7 +44,7 @@ namespace Koercitimeter.Common
                 if (_messages[messageCode] == null)
                     _messages[messageCode] = d;
                 else
-                    _messages[messageCode] = (MessageDelegate)Delegate.Combine(_messages[messageCode], d) as MessageDelegate;
+                    _messages[messageCode] = (MessageDelegate)Delegate.Combine(_messages[messageCode], d);
             }
             else
                 _messages.Add(messageCode, d);
@@ -63,7 +63,7 @@ namespace Koercitimeter.Common
             {
                 // Removing the last handler leaves a null entry, which subscribe and sendMessage
                 // both handle.
-                _messages[messageCode] = (MessageDelegate)Delegate.Remove(_messages[messageCode], d) as MessageDelegate;
+                _messages[messageCode] = (MessageDelegate)Delegate.Remove(_messages[messageCode], d);
             }
 
         }

@@ -41,7 +41,7 @@ namespace Koercitimeter.Model
 			if (data.Length < 2)
 				return;
 
-			_value = (Byte)data[1];
+			_value = data[1];
 		}
 
 		public Byte Value { get { return _value; } set { _value = value; } }
