@@ -39,7 +39,7 @@ namespace Koercitimeter.Tests
 
             _instrument.reply(2, BitConverter.GetBytes(1700000000));
             Assert.Equal(new byte[] { 0 }, _instrument.expect(5));
-            Assert.Equal(1700000000, _instrument.Device.TimeShift);
+            Assert.Equal(1700000000, _instrument.Device.DeviceTime);
 
             for (byte tag = 0; tag <= 12; tag++)
             {

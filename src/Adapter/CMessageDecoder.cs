@@ -227,7 +227,7 @@ namespace Koercitimeter.Adapter
             CDevice activeDevice = _model.getActiveDevice();
             if (activeDevice == null)
                 return;
-            activeDevice.TimeShift = deviceTime;
+            activeDevice.DeviceTime = deviceTime;
 
             DateTime deviceDateTime = CMessageHelper.decodeTime(deviceTime);
             activeDevice.ToSystemTimeShift = deviceDateTime - DateTime.Now;

@@ -231,7 +231,7 @@ namespace Koercitimeter.Controller {
                 dev.StatusRecord = null;
                 dev.FirmwareVersion = -1;
                 dev.FirmwareRevision = -1;
-                dev.TimeShift = -1;
+                dev.DeviceTime = -1;
 
                 CMessageBus.getInstance().sendMessage(MessageCode.DEVICE_INFO_CHANGED, null);
             }

@@ -15,7 +15,7 @@ namespace Koercitimeter.Model
         /// </summary>
         private int _firmwareVersion = -1;
         private int _firmwareRevision = -1;
-        private int _timeShift;
+        private int _deviceTime;
         private TimeSpan _toSystemTimeShift;
 
         private CDeviceStatusRecord _statusRecord;
@@ -151,10 +151,10 @@ namespace Koercitimeter.Model
             set { _firmwareRevision = value; }
         }
 
-        public int TimeShift
+        public int DeviceTime
         {
-            get { return _timeShift; }
-            set { _timeShift = value; }
+            get { return _deviceTime; }
+            set { _deviceTime = value; }
         }
 
         public bool IsMeasureCycleEnabled

@@ -69,9 +69,9 @@ namespace Koercitimeter.Views
 			if (device == null)
 				return;
 
-			// A shift of zero or less is treated as not yet known, and the placeholder stays
+			// A device time of zero or less is treated as not yet known, and the placeholder stays
 			// shown.
-			if (device.TimeShift > 0)
+			if (device.DeviceTime > 0)
 			{
 				// The device time is worked out from the local clock plus the stored shift, not
 				// read from the device on each tick.
